@@ -1,0 +1,3 @@
+namespace Caldevel.Editor.Emoji;
+
+public sealed record EmojiCategory( string Id, string Title, string IconEmoji );
