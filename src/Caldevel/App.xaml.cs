@@ -170,7 +170,7 @@ public partial class App : Application
     {
         switch (Settings.Action)
         {
-            case CaptureAction.ShowToast:
+            case CaptureAction.Notify:
                 SnipToast.ShowFor(image, () => OpenEditor(image));
                 break;
             case CaptureAction.OpenEditor:
@@ -183,7 +183,7 @@ public partial class App : Application
 
     public void OpenEditor(BitmapSource image, string? windowName = null)
     {
-        var editor = new EditorWindow(image, Settings, isEmptyCanvas: false, windowName);
+        var editor = new EditorWindow(image, Settings, isBlank: false, windowName);
         editor.Show();
         BringToFront(editor);
     }
@@ -423,7 +423,7 @@ public partial class App : Application
     {
         var pixels = Enumerable.Repeat((byte)0xFF, 1280 * 720 * 4).ToArray();
         var image = BitmapSource.Create(1280, 720, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, pixels, 1280 * 4);
-        var editor = new EditorWindow(image, Settings, isEmptyCanvas: true);
+        var editor = new EditorWindow(image, Settings, isBlank: true);
 
         if (placeLike != null)
         {

@@ -9,5 +9,5 @@ public sealed record ReleaseInfo(
     DateTimeOffset? Date,
     string Body,
     string HtmlUrl,
-    string InstallerUrl,
+    string? InstallerUrl,
     long InstallerSize);

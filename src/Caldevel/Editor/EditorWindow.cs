@@ -14,7 +14,7 @@ using Caldevel.Editor.Annotations;
 using Caldevel.Infrastructure;
 using Caldevel.Settings;
 
-using Caldevel.Updates;
+using Caldevel.Update;
 using Caldevel.Upload;
 using Microsoft.Win32;
 

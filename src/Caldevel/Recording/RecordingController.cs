@@ -2,9 +2,7 @@ using System.Drawing;
 using System.IO;
 using Caldevel.Capture;
 using Caldevel.Interop;
-using Caldevel.Overlay;
 using Caldevel.Settings;
-using Caldevel.Util;
 using WinForms = System.Windows.Forms;
 
 namespace Caldevel.Recording;

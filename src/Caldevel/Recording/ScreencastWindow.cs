@@ -630,9 +630,9 @@ public partial class ScreencastWindow : Window
         var isGif = Format == ScreencastFormat.Gif;
         HistoryStore.Add(
             isGif ? HistoryKind.Gif : HistoryKind.Mp4,
-            file: file,
+            filePath: file,
             url: url,
-            previewBytes: isGif ? HistoryStore.PreviewOf(exported) : null);
+            preview: isGif ? HistoryStore.PreviewOf(exported) : null);
     }
 
     /// <summary>

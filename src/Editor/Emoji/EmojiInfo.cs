@@ -17,6 +17,6 @@ public sealed class EmojiInfo
 
 
 	// Null when the emoji has no skin tone variants
-	public IReadOnlyDictionary<SkinTone,(string Sheet, int X, int Y)>? Skins { get; init; }
+	public IReadOnlyDictionary<SkinTone,(string Unified, int X, int Y)>? Skins { get; init; }
 	public bool HasSkinTones => Skins != null;
 }
