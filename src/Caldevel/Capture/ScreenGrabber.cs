@@ -10,10 +10,10 @@ internal static class ScreenGrabber
     public static BitmapSource Capture(Drawing.Rectangle area)
     {
         using var bitmap = new Drawing.Bitmap(area.Width, area.Height, Drawing.Imaging.PixelFormat.Format32bppRgb);
-        // CaptureBlt: with layered windows such as tooltips and menus.
+        // CopyFromScreen takes one operation only: SourceCopy | CaptureBlt throws.
         using (var graphics = Drawing.Graphics.FromImage(bitmap))
             graphics.CopyFromScreen(area.Location, Drawing.Point.Empty, area.Size,
-                Drawing.CopyPixelOperation.SourceCopy | Drawing.CopyPixelOperation.CaptureBlt);
+                Drawing.CopyPixelOperation.SourceCopy);
 
         var data = bitmap.LockBits(new Drawing.Rectangle(Drawing.Point.Empty, area.Size),
             Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
