@@ -110,6 +110,7 @@ namespace Caldevel.Editor
         private bool _dirty;
         private bool _discarding;
         private bool _exported;
+        private readonly BitmapSource _openedImage;
         private bool _toolbarsHidden;
         private readonly string? _windowName;
 
@@ -121,6 +122,7 @@ namespace Caldevel.Editor
             _settings = settings;
             _windowName = windowName;
             _doc = new EditorDocument(image);
+            _openedImage = _doc.Image;
             Surface.Document = _doc;
 
             ThicknessCombo.ItemsSource = ThicknessValues;
@@ -1750,12 +1752,12 @@ namespace Caldevel.Editor
             Close();
         }
 
-        /// <summary>Asks before unsaved annotations are discarded.</summary>
+        /// <summary>Asks before unsaved annotations or image edits are discarded.</summary>
         private bool ConfirmDiscard(string question)
         {
             CommitTextEdit();
             CancelDrag();
-            if (!_dirty || _doc.Items.Count == 0) return true;
+            if (!_dirty || (_doc.Items.Count == 0 && _doc.Image == _openedImage)) return true;
 
             return System.Windows.MessageBox.Show(this,
                 "Dit knipsel en je aantekeningen worden gewist.\n\n" + question,
@@ -1765,7 +1767,7 @@ namespace Caldevel.Editor
         protected override void OnClosing(CancelEventArgs e)
         {
             CommitTextEdit();
-            if (!_discarding && _dirty && _doc.Items.Count > 0)
+            if (!_discarding && _dirty && (_doc.Items.Count > 0 || _doc.Image != _openedImage))
             {
                 var result = System.Windows.MessageBox.Show(this,
                     "Je aantekeningen zijn nog niet gekopieerd of opgeslagen.\n\n" +
@@ -1777,7 +1779,15 @@ namespace Caldevel.Editor
                     return;
                 }
 
-                if (result == MessageBoxResult.Yes) CopyToClipboard();
+                if (result == MessageBoxResult.Yes)
+                {
+                    CopyToClipboard();
+                    if (_dirty)
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
+                }
             }
 
             if (!_discarding && _exported)
