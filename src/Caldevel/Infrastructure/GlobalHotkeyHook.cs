@@ -5,9 +5,6 @@ using System.Windows.Threading;
 
 using Caldevel.Interop;
 
-using Gesture = System.Windows.Input.ModifierKeys;
-using Keys = System.Windows.Input.Key;
-
 namespace Caldevel.Infrastructure;
 
 /// <summary>
@@ -91,7 +88,7 @@ internal sealed class GlobalHotkeyHook : IDisposable
         if (virtualKey == _heldVk) return true;
 
         var key = KeyInterop.KeyFromVirtualKey(virtualKey);
-        if (key == Keys.None || HotkeyGesture.IsModifierKey(key)) return false;
+        if (key == Key.None || HotkeyGesture.IsModifierKey(key)) return false;
 
         var pressed = new HotkeyGesture(CurrentModifiers(), key);
 
@@ -115,7 +112,7 @@ internal sealed class GlobalHotkeyHook : IDisposable
 
         // Releasing Alt or Win after a consumed key would open the menu bar or the Start
         // menu; pressing an unassigned key in between prevents that.
-        if ((pressed.Modifiers & (Gesture.Alt | Gesture.Windows)) != 0)
+        if ((pressed.Modifiers & (ModifierKeys.Alt | ModifierKeys.Windows)) != 0)
         {
             NativeMethods.keybd_event(MaskKey, 0, 0, UIntPtr.Zero);
             NativeMethods.keybd_event(MaskKey, 0, NativeMethods.KEYEVENTF_KEYUP, UIntPtr.Zero);
@@ -124,13 +121,13 @@ internal sealed class GlobalHotkeyHook : IDisposable
         return true;
     }
 
-    private static Gesture CurrentModifiers()
+    private static ModifierKeys CurrentModifiers()
     {
-        var modifiers = Gesture.None;
-        if (IsDown(NativeMethods.VK_CONTROL)) modifiers |= Gesture.Control;
-        if (IsDown(NativeMethods.VK_MENU)) modifiers |= Gesture.Alt;
-        if (IsDown(NativeMethods.VK_SHIFT)) modifiers |= Gesture.Shift;
-        if (IsDown(NativeMethods.VK_LWIN) || IsDown(NativeMethods.VK_RWIN)) modifiers |= Gesture.Windows;
+        var modifiers = ModifierKeys.None;
+        if (IsDown(NativeMethods.VK_CONTROL)) modifiers |= ModifierKeys.Control;
+        if (IsDown(NativeMethods.VK_MENU)) modifiers |= ModifierKeys.Alt;
+        if (IsDown(NativeMethods.VK_SHIFT)) modifiers |= ModifierKeys.Shift;
+        if (IsDown(NativeMethods.VK_LWIN) || IsDown(NativeMethods.VK_RWIN)) modifiers |= ModifierKeys.Windows;
         return modifiers;
     }
 

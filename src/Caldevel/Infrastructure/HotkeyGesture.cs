@@ -1,16 +1,13 @@
 using System.Windows.Input;
 
-using Gesture = System.Windows.Input.ModifierKeys;
-using Keys = System.Windows.Input.Key;
-
 namespace Caldevel.Infrastructure;
 
 /// <summary>
 /// A keyboard gesture the user may bind: modifiers plus one key.
 /// </summary>
-internal readonly record struct HotkeyGesture(Gesture Modifiers, Key Key) : IEquatable<HotkeyGesture>
+internal readonly record struct HotkeyGesture(ModifierKeys Modifiers, Key Key) : IEquatable<HotkeyGesture>
 {
-    public Gesture Modifiers { get; init; } = Modifiers;
+    public ModifierKeys Modifiers { get; init; } = Modifiers;
     public Key Key { get; init; } = Key;
 
     // -----------------------------------------------------------------------
@@ -23,15 +20,15 @@ internal readonly record struct HotkeyGesture(Gesture Modifiers, Key Key) : IEqu
         string[] parts = text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (parts.Length == 0) return false;
 
-        var modifiers = Gesture.None;
+        var modifiers = ModifierKeys.None;
         for (int i = 0; i < parts.Length - 1; i++)
         {
             switch (parts[i].ToLowerInvariant())
             {
-                case "ctrl" or "control": modifiers |= Gesture.Control; break;
-                case "alt": modifiers |= Gesture.Alt; break;
-                case "shift": modifiers |= Gesture.Shift; break;
-                case "win" or "windows": modifiers |= Gesture.Windows; break;
+                case "ctrl" or "control": modifiers |= ModifierKeys.Control; break;
+                case "alt": modifiers |= ModifierKeys.Alt; break;
+                case "shift": modifiers |= ModifierKeys.Shift; break;
+                case "win" or "windows": modifiers |= ModifierKeys.Windows; break;
                 default: return false;
             }
         }
@@ -42,25 +39,25 @@ internal readonly record struct HotkeyGesture(Gesture Modifiers, Key Key) : IEqu
         if (keyName.Length == 1 && char.IsAsciiDigit(keyName[0]))
             keyName = "D" + keyName;
 
-        if (!Enum.TryParse(keyName, ignoreCase: true, out Keys key) || key == Keys.None || IsModifierKey(key))
+        if (!Enum.TryParse(keyName, ignoreCase: true, out Key key) || key == Key.None || IsModifierKey(key))
             return false;
 
         gesture = new HotkeyGesture(modifiers, key);
         return true;
     }
 
-    public static bool IsModifierKey(Keys key) => key is
-        Keys.LeftCtrl or Keys.RightCtrl or Keys.LeftAlt or Keys.RightAlt
-        or Keys.LeftShift or Keys.RightShift
-        or Keys.LWin or Keys.RWin
-        or Keys.System;
+    public static bool IsModifierKey(Key key) => key is
+        Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
+        or Key.LeftShift or Key.RightShift
+        or Key.LWin or Key.RWin
+        or Key.System;
 
     /// <summary>
     /// Whether the gesture may be bound: any chord with Ctrl, Alt or Win, or else a
     /// function key, Print Screen, Pause or Scroll Lock, bare or with Shift.
     /// </summary>
-    public bool IsAllowed => Modifiers is not (Gesture.None or Gesture.Shift)
-        || Key is >= Keys.F1 and <= Keys.F24 or Keys.Scroll or Keys.Pause or Keys.PrintScreen;
+    public bool IsAllowed => Modifiers is not (ModifierKeys.None or ModifierKeys.Shift)
+        || Key is >= Key.F1 and <= Key.F24 or Key.Scroll or Key.Pause or Key.PrintScreen;
 
     // -----------------------------------------------------------------------
 
@@ -71,31 +68,31 @@ internal readonly record struct HotkeyGesture(Gesture Modifiers, Key Key) : IEqu
     private string Join(string separator, string key)
     {
         var parts = new List<string>(5);
-        if (Modifiers.HasFlag(Gesture.Control)) parts.Add("Ctrl");
-        if (Modifiers.HasFlag(Gesture.Alt)) parts.Add("Alt");
-        if (Modifiers.HasFlag(Gesture.Shift)) parts.Add("Shift");
-        if (Modifiers.HasFlag(Gesture.Windows)) parts.Add("Win");
+        if (Modifiers.HasFlag(ModifierKeys.Control)) parts.Add("Ctrl");
+        if (Modifiers.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
+        if (Modifiers.HasFlag(ModifierKeys.Shift)) parts.Add("Shift");
+        if (Modifiers.HasFlag(ModifierKeys.Windows)) parts.Add("Win");
         parts.Add(key);
         return string.Join(separator, parts);
     }
 
-    private static string DisplayKey(Keys key) => key switch
+    private static string DisplayKey(Key key) => key switch
     {
-        >= Keys.D0 and <= Keys.D9 => ((char)('0' + (key - Keys.D0))).ToString(),
-        >= Keys.NumPad0 and <= Keys.NumPad9 => $"Num {key - Keys.NumPad0}",
+        >= Key.D0 and <= Key.D9 => ((char)('0' + (key - Key.D0))).ToString(),
+        >= Key.NumPad0 and <= Key.NumPad9 => $"Num {key - Key.NumPad0}",
         _ => key.ToString(),
     };
 
     // The two names a key has: Settings is the name it is stored and read back under,
     // Label what the user is shown.
-    private static readonly Dictionary<Keys, (string Settings, string Label)> Names = new()
+    private static readonly Dictionary<Key, (string Settings, string Label)> Names = new()
     {
-        [Keys.PrintScreen] = ("PrintScreen", "Print Screen"),
-        [Keys.CapsLock] = ("CapsLock", "Caps Lock"),
-        [Keys.PageUp] = ("PageUp", "Page Up"),
-        [Keys.PageDown] = ("PageDown", "Page Down"),
-        [Keys.Scroll] = ("Scroll", "Scroll Lock"),
-        [Keys.Back] = ("Back", "Backspace"),
-        [Keys.Enter] = ("Enter", "Enter"),
+        [Key.PrintScreen] = ("PrintScreen", "Print Screen"),
+        [Key.CapsLock] = ("CapsLock", "Caps Lock"),
+        [Key.PageUp] = ("PageUp", "Page Up"),
+        [Key.PageDown] = ("PageDown", "Page Down"),
+        [Key.Scroll] = ("Scroll", "Scroll Lock"),
+        [Key.Back] = ("Back", "Backspace"),
+        [Key.Enter] = ("Enter", "Enter"),
     };
 }
