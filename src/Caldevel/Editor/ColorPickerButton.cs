@@ -61,8 +61,7 @@ public partial class ColorPickerButton : UserControl
                 Content = chip,
                 ToolTip = c.A == 0 ? "Geen (transparant)" : $"#{c.R:X2}{c.G:X2}{c.B:X2}",
             };
-            var captured = c;
-            button.Click += (_, _) => Pick(captured);
+            button.Click += (_, _) => Pick(c);
             SwatchGrid.Children.Add(button);
         }
     }

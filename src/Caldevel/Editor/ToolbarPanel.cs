@@ -94,9 +94,9 @@ public sealed class ToolbarPanel : Panel
 
     protected override Size MeasureOverride( Size availableSize )
     {
-        Size growing = new Size( double.PositiveInfinity, double.PositiveInfinity );
+        Size unbounded = new Size( double.PositiveInfinity, double.PositiveInfinity );
         foreach( UIElement child in InternalChildren )
-            child.Measure( growing );
+            child.Measure( unbounded );
 
         _lines.Clear();
         _skipped.Clear();
@@ -119,9 +119,9 @@ public sealed class ToolbarPanel : Panel
             WrapInto( items, limit );
         }
 
-        double width  = _lines.Count == 0 ? 0.0 : _lines.Max( l => l.Main );
-        double height = _lines.Sum( l => l.Cross );
-        return Horizontal ? new Size( width, height ) : new Size( height, width );
+        double mainLength  = _lines.Count == 0 ? 0.0 : _lines.Max( l => l.Main );
+        double crossLength = _lines.Sum( l => l.Cross );
+        return Horizontal ? new Size( mainLength, crossLength ) : new Size( crossLength, mainLength );
     }
 
     private void WrapInto( List<UIElement> items, double limit )
@@ -130,16 +130,16 @@ public sealed class ToolbarPanel : Panel
 
         // With two or more spacers the items between the first two are centred; otherwise whatever follows the first
         // spacer goes to the end
-        bool shifted = items.Count( i => i is ToolbarSpacer ) >= 2;
+        bool hasMiddleGroup = items.Count( i => i is ToolbarSpacer ) >= 2;
 
-        int count = 0;
+        int spacersPassed = 0;
         foreach( UIElement child in items )
         {
             // Wrapped spacers aren't laid out; each one ends the current line and moves the alignment along
             if( child is ToolbarSpacer )
             {
                 _skipped.Add( child );
-                count++;
+                spacersPassed++;
                 current = null;
                 continue;
             }
@@ -161,9 +161,9 @@ public sealed class ToolbarPanel : Panel
                     continue;
                 }
 
-                double align = count == 0                     ? 0.0 :     // Items before the first spacer go at the start
-                               shifted && count == 1          ? 0.5 :     // Those between the first two spacers in the middle...
-                               /* everything else */            1.0;      // ...and the rest at the end
+                double align = spacersPassed == 0                   ? 0.0 :     // Items before the first spacer go at the start
+                               hasMiddleGroup && spacersPassed == 1 ? 0.5 :     // Those between the first two spacers in the middle...
+                               /* everything else */                  1.0;      // ...and the rest at the end
 
                 current = new ToolbarLine( align );
                 _lines.Add( current );
@@ -259,9 +259,9 @@ public sealed class ToolbarPanel : Panel
         double right  = Length( spacers[1] + 1, line.Items.Count );
 
         // Center gap!
-        double centreX = Math.Clamp( (total - middle) / 2.0, left, Math.Max( left, total - right - middle ) );
+        double middleStart = Math.Clamp( (total - middle) / 2.0, left, Math.Max( left, total - right - middle ) );
 
-        return new Queue<double>( new[] { centreX - left, Math.Max( 0.0, total - right - middle - centreX ) } );
+        return new Queue<double>( new[] { middleStart - left, Math.Max( 0.0, total - right - middle - middleStart ) } );
     }
 
     // Dragging starts as soon as the pointer travels across this threshold, so an ordinary click never counts as one
@@ -428,7 +428,7 @@ public sealed class ToolbarPanel : Panel
             : new Rect( slot.Left + 3.0, ( after ? slot.Bottom : slot.Top     ) - 1.0, Math.Max( 0.0, slot.Width - 6.0 ), 2.0 );
 
         // This counts the dragged item itself, hence the adjustment down in EndDrag
-        return InternalChildren.IndexOf( nearest ) + (after != false ? 1 : 0);
+        return InternalChildren.IndexOf( nearest ) + (after ? 1 : 0);
     }
 
     // A row or column of children. `Align` places the line within the space left over: 0 at the start, 1 at the end

@@ -61,7 +61,7 @@ internal static class CursorGeometries
     private static Parts CreateHand()
     {
         // Uniting the rounded finger and palm rectangles turns them into one continuous silhouette.
-        var fingers = Union(
+        var fingersAndPalm = Union(
             Union(
                 Union(
                     Union(new RectangleGeometry(new Rect(5, 0, 4, 13), 2, 2),
@@ -71,17 +71,17 @@ internal static class CursorGeometries
             new RectangleGeometry(new Rect(5, 11, 14.2, 11.5), 4, 4));
 
         // A capsule tilted by 45° is united with the hand; the whole shape is shifted left by 7.
-        var cuff = new RectangleGeometry(new Rect(0.5, 11.5, 8, 3.8), 1.9, 1.9)
+        var thumb = new RectangleGeometry(new Rect(0.5, 11.5, 8, 3.8), 1.9, 1.9)
         {
             Transform = new RotateTransform(45, 4.5, 13.4),
         };
-        var cuffGeometry = Geometry.Combine(fingers, cuff, GeometryCombineMode.Union,
+        var hand = Geometry.Combine(fingersAndPalm, thumb, GeometryCombineMode.Union,
             new TranslateTransform(-7.0, 0));
-        cuffGeometry.Freeze();
+        hand.Freeze();
 
         var details = Geometry.Parse("M2,7.5 L2,12 M5.6,8.5 L5.6,12 M9,10 L9,12");
         details.Freeze();
-        return new(cuffGeometry, details, null);
+        return new(hand, details, null);
     }
 
     private static Geometry Union(Geometry a, Geometry b) =>

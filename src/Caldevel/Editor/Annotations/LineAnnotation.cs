@@ -187,8 +187,7 @@ public sealed class LineAnnotation : Annotation
             var shaftEnd = baseCenter + direction * Math.Min(2, head / 4);
 
             // Pull the last piece's end back to the shaft's end, moving its second control point with it.
-            var reshaftEnd = last with { C2 = last.C2 + (shaftEnd - last.B), B = shaftEnd };
-            segments[^1] = reshaftEnd;
+            segments[^1] = last with { C2 = last.C2 + (shaftEnd - last.B), B = shaftEnd };
 
             var headGeometry = new StreamGeometry();
             using (var context = headGeometry.Open())

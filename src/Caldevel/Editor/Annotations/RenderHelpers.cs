@@ -56,9 +56,9 @@ internal static class RenderHelpers
     {
         if (shadow)
         {
-            var thickness = Math.Max(2, (pen?.Thickness ?? 2) * 0.6);
-            DrawShadowLayer(dc, geometry, fill is not null, pen, ShadowFar, thickness * 1.6);
-            DrawShadowLayer(dc, geometry, fill is not null, pen, ShadowNear, thickness);
+            var offset = Math.Max(2, (pen?.Thickness ?? 2) * 0.6);
+            DrawShadowLayer(dc, geometry, fill is not null, pen, ShadowFar, offset * 1.6);
+            DrawShadowLayer(dc, geometry, fill is not null, pen, ShadowNear, offset);
         }
         dc.DrawGeometry(fill, pen, geometry);
     }
