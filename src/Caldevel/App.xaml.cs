@@ -319,8 +319,7 @@ public partial class App : Application
 
     private string? HotkeyDisplay(string hotkey)
     {
-        var hook = HotkeyHook;
-        return hook is { IsActive: true } && HotkeyGesture.TryParse(hotkey, out var gesture)
+        return HotkeyHook is { IsActive: true } && HotkeyGesture.TryParse(hotkey, out var gesture)
             ? gesture.DisplayText
             : null;
     }

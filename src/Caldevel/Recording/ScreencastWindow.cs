@@ -340,9 +340,8 @@ public partial class ScreencastWindow : Window
 
     private void UpdateTrim()
     {
-        var height = TrimArea.ActualHeight;
         TrackBorder.Width = Math.Max(0, TrimArea.ActualWidth);
-        TrackBorder.Height = height;
+        TrackBorder.Height = TrimArea.ActualHeight;
 
         var startX = ToX(_start);
         var endX = ToX(_end);
@@ -422,8 +421,8 @@ public partial class ScreencastWindow : Window
             }
 
             var length = _end - _start;
-            var slow = length.TotalSeconds > 30 ? "  ·  lange GIF's worden groot; overweeg MP4" : string.Empty;
-            InfoText.Text = size + "  ·  GIF bevat geen geluid" + slow;
+            var sizeWarning = length.TotalSeconds > 30 ? "  ·  lange GIF's worden groot; overweeg MP4" : string.Empty;
+            InfoText.Text = size + "  ·  GIF bevat geen geluid" + sizeWarning;
         }
         else
         {
@@ -767,7 +766,7 @@ public partial class ScreencastWindow : Window
     }
 
     /// <summary>
-    /// Het mediaschema houdt het bestand kort nog vast nadat het afspelen stopt; probeer het later opnieuw.
+    /// De mediaspeler houdt het bestand kort nog vast nadat het afspelen stopt; probeer het later opnieuw.
     /// </summary>
     private static void DeleteLater(string path, int attempts)
     {

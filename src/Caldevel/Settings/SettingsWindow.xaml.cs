@@ -725,12 +725,12 @@ public partial class SettingsWindow : Window
         var installDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Caldevel");
         var exe = Environment.ProcessPath;
-        var running = exe is not null
+        var runsFromInstallDir = exe is not null
             && string.Equals(Path.GetDirectoryName(exe), installDir, StringComparison.OrdinalIgnoreCase);
 
         var notice = $"caldevel wordt afgesloten, bijgewerkt naar versie {release.Version} en daarna opnieuw gestart. "
             + "Open editors en screencasts worden eerst gesloten.";
-        if (!running)
+        if (!runsFromInstallDir)
             notice += "\n\nDeze caldevel is niet via de installer gestart; de nieuwe versie wordt geïnstalleerd in "
                 + installDir + ".";
 

@@ -178,9 +178,9 @@ public static class MarkdownRenderer
 
             case LeafBlock leaf when leaf.Inline is not null:
             {
-                var lp = new Paragraph { Margin = new Thickness(0, 0, 0, 8) };
-                AddInlines(lp.Inlines, leaf.Inline, baseUri);
-                return lp;
+                var leafPara = new Paragraph { Margin = new Thickness(0, 0, 0, 8) };
+                AddInlines(leafPara.Inlines, leaf.Inline, baseUri);
+                return leafPara;
             }
 
             default:

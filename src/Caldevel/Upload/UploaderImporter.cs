@@ -12,11 +12,11 @@ public static class UploaderImporter
 {
     public static UploaderConfig FromFile(string path)
     {
-        var json = File.ReadAllText(path);
+        var text = File.ReadAllText(path);
         return Path.GetExtension(path).Equals(".sxcu", StringComparison.OrdinalIgnoreCase)
-            || json.TrimStart().StartsWith('{')
-                ? FromSxcu(json)
-                : FromShellScript(json);
+            || text.TrimStart().StartsWith('{')
+                ? FromSxcu(text)
+                : FromShellScript(text);
     }
 
     public static UploaderConfig FromSxcu(string json)
@@ -164,9 +164,9 @@ public static class UploaderImporter
                 "Dit script uploadt geen bestand (misschien is het de URL-verkorter). " +
                 "Kies in Zipline de Shell Script-uploader voor bestanden.");
 
-        var url = Regex.Match(joined, "\\bjq\\s+(?:-\\w+\\s+)*['\"]?\\.?([A-Za-z0-9_\\[\\]\\.]+)['\"]?");
-        if (url.Success && url.Groups[1].Value.Length > 0)
-            config.UrlPath = url.Groups[1].Value;
+        var jqPath = Regex.Match(joined, "\\bjq\\s+(?:-\\w+\\s+)*['\"]?\\.?([A-Za-z0-9_\\[\\]\\.]+)['\"]?");
+        if (jqPath.Success && jqPath.Groups[1].Value.Length > 0)
+            config.UrlPath = jqPath.Groups[1].Value;
 
         config.Name = config.DisplayName;
 
