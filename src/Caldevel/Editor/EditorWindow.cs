@@ -385,14 +385,12 @@ namespace Caldevel.Editor
             var buttons = new MenuItem { Header = "Knoppen tonen" };
             foreach (var element in AllToolbarItems)
             {
-                {
-                    if (ToolbarPanel.GetTitle(element) is not { } title || (element == UploadButton && !CanUpload))
-                        continue;
+                if (ToolbarPanel.GetTitle(element) is not { } title || (element == UploadButton && !CanUpload))
+                    continue;
 
-                    var item = new MenuItem { Header = title, IsCheckable = true, IsChecked = element.Visibility == Visibility.Visible, StaysOpenOnClick = true };
-                    item.Click += (_, _) => SetToolbarItemVisible(element, item.IsChecked);
-                    buttons.Items.Add(item);
-                }
+                var item = new MenuItem { Header = title, IsCheckable = true, IsChecked = element.Visibility == Visibility.Visible, StaysOpenOnClick = true };
+                item.Click += (_, _) => SetToolbarItemVisible(element, item.IsChecked);
+                buttons.Items.Add(item);
             }
 
             menu.Items.Add(buttons);
@@ -421,12 +419,12 @@ namespace Caldevel.Editor
         private void SwapToolbarGroups(ToolbarPanel panel)
         {
             var groups = new List<List<UIElement>> { new() };
-            var separators = new List<UIElement>();
+            var spacers = new List<UIElement>();
             foreach (var item in panel.Items)
             {
                 if (item is ToolbarSpacer)
                 {
-                    separators.Add(item);
+                    spacers.Add(item);
                     groups.Add(new List<UIElement>());
                 }
                 else
@@ -437,9 +435,9 @@ namespace Caldevel.Editor
 
             groups.Reverse();
             var swapped = new List<UIElement>(groups[0]);
-            for (var i = 0; i < separators.Count; i++)
+            for (var i = 0; i < spacers.Count; i++)
             {
-                swapped.Add(separators[i]);
+                swapped.Add(spacers[i]);
                 swapped.AddRange(groups[i + 1]);
             }
 
@@ -813,7 +811,7 @@ namespace Caldevel.Editor
             var hit = HitTest(point);
             SetSelected(hit);
 
-            var has = hit != null;
+            var hasHit = hit != null;
             var index = hit != null ? _doc.Items.IndexOf(hit) : -1;
             var last = _doc.Items.Count - 1;
 
@@ -821,19 +819,19 @@ namespace Caldevel.Editor
             menu.Items.Add(MenuItem("Ongedaan maken", "\uE7A7", "Ctrl+Z", Undo, _undo.CanUndo));
             menu.Items.Add(MenuItem("Opnieuw", "\uE7A6", "Ctrl+Y", Redo, _undo.CanRedo));
             menu.Items.Add(new Separator());
-            menu.Items.Add(MenuItem("Verwijder", "\uE74D", "Delete", DeleteSelected, has));
+            menu.Items.Add(MenuItem("Verwijder", "\uE74D", "Delete", DeleteSelected, hasHit));
             menu.Items.Add(MenuItem("Verwijder alles", "\uE894", "Shift+Delete", DeleteAll, last >= 0));
             menu.Items.Add(MenuItem("Samenvoegen", "\uE81E", "Ctrl+Shift+F", Flatten, last >= 0));
             menu.Items.Add(new Separator());
-            menu.Items.Add(MenuItem("Knip", "\uE8C6", "Ctrl+X", () => CutAnnotation(hit), has));
-            menu.Items.Add(MenuItem("Kopieer", "\uE8C8", "Ctrl+Shift+C", () => CopyAnnotation(hit), has));
+            menu.Items.Add(MenuItem("Knip", "\uE8C6", "Ctrl+X", () => CutAnnotation(hit), hasHit));
+            menu.Items.Add(MenuItem("Kopieer", "\uE8C8", "Ctrl+Shift+C", () => CopyAnnotation(hit), hasHit));
             menu.Items.Add(MenuItem("Plak", "\uE77F", "Ctrl+V", () => Paste(point), CanPaste()));
-            menu.Items.Add(MenuItem("Dupliceren", "\uE710", "Ctrl+D", () => Duplicate(hit), has));
+            menu.Items.Add(MenuItem("Dupliceren", "\uE710", "Ctrl+D", () => Duplicate(hit), hasHit));
             menu.Items.Add(new Separator());
-            menu.Items.Add(MenuItem("Naar voorgrond", "\uE898", "Home", () => Reorder(hit, ZOrder.Front), has && index < last));
-            menu.Items.Add(MenuItem("Naar voren", "\uE74A", "PageUp", () => Reorder(hit, ZOrder.Forward), has && index < last));
-            menu.Items.Add(MenuItem("Naar achteren", "\uE74B", "PageDown", () => Reorder(hit, ZOrder.Backward), has && index > 0));
-            menu.Items.Add(MenuItem("Naar achtergrond", "\uE896", "End", () => Reorder(hit, ZOrder.Back), has && index > 0));
+            menu.Items.Add(MenuItem("Naar voorgrond", "\uE898", "Home", () => Reorder(hit, ZOrder.Front), hasHit && index < last));
+            menu.Items.Add(MenuItem("Naar voren", "\uE74A", "PageUp", () => Reorder(hit, ZOrder.Forward), hasHit && index < last));
+            menu.Items.Add(MenuItem("Naar achteren", "\uE74B", "PageDown", () => Reorder(hit, ZOrder.Backward), hasHit && index > 0));
+            menu.Items.Add(MenuItem("Naar achtergrond", "\uE896", "End", () => Reorder(hit, ZOrder.Back), hasHit && index > 0));
             menu.Items.Add(new Separator());
             menu.Items.Add(_toolbarsHidden
                 ? MenuItem("Werkbalken tonen", "\uE7B3", "Ctrl+H", ToggleToolbars, true)
@@ -1499,7 +1497,7 @@ namespace Caldevel.Editor
             try
             {
                 using var png = ImageExporter.EncodePng(image);
-                var file = $"Knipsel {DateTime.Now:yyyy-MM-dd HHmmss}.png";
+                var file = DefaultName + ".png";
                 var link = await ZiplineUploader.UploadAsync(uploader, png, file, "image/png");
                 History.HistoryStore.Add(History.HistoryKind.Snip, null, link, image);
                 _dirty = false;
