@@ -76,6 +76,11 @@ public sealed class UploadTests : IDisposable
     private static Task<string> UploadAsync(UploaderConfig config)
         => ZiplineUploader.UploadAsync(config, new MemoryStream(Png), "snip.png", "image/png");
 
+    private sealed class ProgressLog : List<double>, IProgress<double>
+    {
+        public void Report(double value) => Add(value);
+    }
+
     [Fact]
     public async Task ImportedSxcuUploadsPngAndReturnsTheLinkFromTheAnswer()
     {
@@ -88,6 +93,20 @@ public sealed class UploadTests : IDisposable
 
         Assert.Null(await server);
         Assert.Equal($"http://127.0.0.1:{_port}/u/abc.png", link);
+    }
+
+    [Fact]
+    public async Task ProgressOfAStreamReadFromMidwayEndsAtOne()
+    {
+        var config = UploaderImporter.FromSxcu(Sxcu());
+        var data = new MemoryStream([.. "skip"u8, .. Png]) { Position = 4 };
+        var progress = new ProgressLog();
+
+        var server = ServeOnceAsync();
+        await ZiplineUploader.UploadAsync(config, data, "snip.png", "image/png", progress);
+
+        Assert.Null(await server);
+        Assert.Equal(1.0, progress.Last());
     }
 
     [Fact]

@@ -159,7 +159,7 @@ public static class ZiplineUploader
         protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
         {
             var buffer = new byte[81920];
-            var total = _source.CanSeek ? _source.Length : -1L;
+            var total = _source.CanSeek ? _source.Length - _source.Position : -1L;
             long sent = 0;
             int read;
 
