@@ -246,9 +246,12 @@ internal sealed class TrayIcon : IDisposable
 
     private void BuildRecent()
     {
-        foreach (Forms.ToolStripItem old in _recentItem.DropDownItems)
+        // Kopie, want Dispose haalt het item uit de lijst; het
+        // submenu van een item gaat met het item mee.
+        foreach (var old in _recentItem.DropDownItems.Cast<Forms.ToolStripItem>().ToList())
         {
             old.Image?.Dispose();
+            old.Dispose();
         }
         _recentItem.DropDownItems.Clear();
         var items = HistoryStore.Recent(10).ToList();
